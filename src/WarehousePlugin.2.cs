@@ -94,7 +94,7 @@ namespace BririVel
             var statsSign = statsSigns.FirstOrDefault(sign => !string.IsNullOrWhiteSpace(sign.ZDO.GetString(StatsGroupKey, string.Empty)));
             var statsHistory = statsSign == null ? null : WarehouseStatsHistory.Parse(statsSign.ZDO.GetString(StatsHistoryKey, string.Empty));
             statsHistory?.SetSnapshot(stores, chest => InventoryFor(registry, chest)?.Items ?? (IEnumerable<ItemData>)Array.Empty<ItemData>());
-            var stockCounts = stores.SelectMany(chest => InventoryFor(registry, chest)?.Items ?? (IEnumerable<ItemData>)Array.Empty<ItemData>()).Where(item => item.m_stack > 0 && !IsForbiddenItem(item)).GroupBy(item => item.m_shared?.m_name ?? item.m_dropPrefab?.name ?? string.Empty).ToDictionary(group => group.Key, group => group.Sum(item => item.m_stack), StringComparer.Ordinal);
+            var stockCounts = stores.SelectMany(chest => InventoryFor(registry, chest)?.Items ?? (IEnumerable<ItemData>)Array.Empty<ItemData>()).Where(item => item.m_stack > 0 && IsWarehouseItem(item)).GroupBy(item => item.m_shared?.m_name ?? item.m_dropPrefab?.name ?? string.Empty).ToDictionary(group => group.Key, group => group.Sum(item => item.m_stack), StringComparer.Ordinal);
             if (!_warehouseStockSnapshots.TryGetValue(id, out var previousStock) || !StockEqual(previousStock, stockCounts))
             {
                 _warehouseStockSnapshots[id] = stockCounts;

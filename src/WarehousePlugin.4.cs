@@ -6,6 +6,7 @@ using System.Text;
 using BepInEx.Configuration;
 using ServersideQoL;
 using ServersideQoL.Processors;
+using ServersideQoL.Processors.ContainerState;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
@@ -29,7 +30,7 @@ namespace BririVel
                 }
 
                 ContainerState sourceState = registry.GetState(sourceZdo);
-                ContainerState.IInventory source = InventoryFor(registry, sourceZdo);
+                IInventory source = InventoryFor(registry, sourceZdo);
                 if (source == null)
                 {
                     continue;
@@ -102,6 +103,11 @@ namespace BririVel
             return corrected;
         }
 
+        private static int TargetPriority(ServersideQoLZDO store, string label)
+        {
+            return IsBlankLabel(PlainText(label)) ? 1 : 0;
+        }
+
         private int SanitizeForbiddenItems(
             IEnumerable<ServersideQoLZDO> targets,
             ContainerRegistryProcessor registry,
@@ -112,7 +118,7 @@ namespace BririVel
             foreach (var chest in targets.Where(x => x != null).Distinct())
             {
                 ContainerState state = registry.GetState(chest);
-                ContainerState.IInventory inventory = InventoryFor(registry, chest);
+                IInventory inventory = InventoryFor(registry, chest);
                 if (inventory == null || chest.Vars.GetInUse())
                 {
                     continue;
@@ -289,7 +295,7 @@ namespace BririVel
             string language,
             string query,
             int amount,
-            ContainerState.IInventory output,
+            IInventory output,
             List<ServersideQoLZDO> stores,
             ContainerRegistryProcessor registry,
             WarehouseStatsHistory stats,

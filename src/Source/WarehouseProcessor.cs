@@ -298,6 +298,9 @@ namespace BririVel
             public ServersideQoLZDO Sign { get; }
             public ServersideQoLZDO Input { get; }
             public float Radius { get; }
+            public Vector3 Position => Input.Position;
+            public float StorageRadius => Radius;
+            public bool StorageContains(Vector3 position) => (position - Position).sqrMagnitude <= StorageRadius * StorageRadius;
             public string Language { get; }
             public bool Valid { get; set; } = true;
             public string Error { get; set; } = string.Empty;
