@@ -84,7 +84,7 @@ namespace BririVel
             if (RemoveSupersededGeneratedLabels(blanks, chests, labelRadius2)) { labels = DiscoverLabels(chests, labelRadius2, null, true); blanks = DiscoverBlankSigns(chests, labelRadius2); }
             RepairGeneratedLabelPlacement(chests, labelRadius2);
             var optedIn = new HashSet<ServersideQoLZDO>(labels.Keys); optedIn.UnionWith(blanks.Keys);
-            var stores = chests.Where(chest => chest != input && chest != inputState.ZDO && localNode.StorageContains(chest.Position) && !endpoints.Contains(chest) && !ignored.Contains(chest) && chest != output && optedIn.Contains(chest)).OrderBy(chest => (chest.Position - localNode.Position).sqrMagnitude).ToList();
+            var stores = chests.Where(chest => chest != input && chest != inputState.ZDO && localNode.StorageContains(chest.Position) && !endpoints.Contains(chest) && !ignored.Contains(chest) && chest != output && optedIn.Contains(chest) && !IsPrivateContainer(chest)).OrderBy(chest => (chest.Position - localNode.Position).sqrMagnitude).ToList();
             var forbiddenRemoved = SanitizeForbiddenItems(stores, registry, chests, labelRadius2);
             if (forbiddenRemoved > 0) Logger.LogWarning($"Warehouse '{id}' janitor purged {forbiddenRemoved} forbidden internal item(s) " + "from signed managed storage; IN was left untouched.");
             _cycleStores = stores.Count;
@@ -123,7 +123,7 @@ namespace BririVel
                     if (moveBudget <= 0 || item == null) break;
                     if (item.m_stack <= 0 || !IsWarehouseItem(item)) continue;
                     var rest = item.m_stack;
-                    foreach (var target in stores.Where(store => store.Vars.Inventory.GetRemainingSpace(item) > 0).OrderByDescending(store => store.Vars.Inventory.GetTotalItemCount(item.m_dropPrefab)))
+                    foreach (var target in stores.Where(store => store.Vars.Inventory.GetRemainingSpace(item) > 0 && (!labels.TryGetValue(store, out var storeLabel) || LabelMatches(store, storeLabel, item, registry))).OrderByDescending(store => store.Vars.Inventory.GetTotalItemCount(item.m_dropPrefab)))
                     {
                         if (moveBudget <= 0) break;
                         if (rest <= 0) break;

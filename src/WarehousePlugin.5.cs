@@ -351,11 +351,6 @@ namespace BririVel
             {
                 existing.ZDO.Set(HelpWarehouseKey, id);
                 _helpPendingAt.Remove(inputSign);
-                if (!String.Equals(existing.Vars.GetText(), text, StringComparison.Ordinal))
-                {
-                    if (!existing.IsOwnerOrUnassigned()) existing.ClaimOwnership();
-                    existing.Vars.SetText(text);
-                }
                 return;
             }
             DateTime firstSeen;

@@ -216,9 +216,18 @@ namespace BririVel
                 var folderExists = !string.IsNullOrEmpty(folder) && Directory.Exists(folder);
                 if (folderExists)
                 {
-                    var files = Directory.GetFiles(folder, "*.json")
-                        .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)
-                        .ToList();
+                    var files = new List<string>();
+                    try
+                    {
+                        files = Directory.GetFiles(folder, "*.json")
+                            .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)
+                            .ToList();
+                    }
+                    catch (Exception exception)
+                    {
+                        write("Localization: cannot list '" + folder + "': " + exception.Message);
+                    }
+
                     foreach (var file in files)
                     {
                         var name = Path.GetFileNameWithoutExtension(file).Trim();
