@@ -103,7 +103,7 @@ namespace BririVel
             }
             _cycleClassifyMs = stopwatch.ElapsedMilliseconds - _cycleTopologyMs;
             WhitenWarehouseLabels(stores.Concat(endpoints).Concat(ignored).Distinct().ToList(), chests, labelRadius2);
-            LabelHomogeneousStores(stores, labels, blanks, registry, language);
+            LabelHomogeneousStores(_localStorage.Where(chest => CanManageContainer(chest, endpoints, ignored, true)).ToList(), labels, blanks, registry, language);
             WriteWarehouseInfo(id, language, miscSigns, stores, labels, registry);
             WriteShoppingLists(id, language, requests.Select(request => request.Sign), stores, registry);
             WriteWarehouseBoard(id, language, ledgerSigns, stores, registry, peers, nodes, chests, markerRadius2);

@@ -216,6 +216,7 @@ namespace BririVel
                 || IsStatus(request.Payload)
                 || IsRequestPrompt(request.Payload)
                 || request.Payload.StartsWith("SOLL ", StringComparison.OrdinalIgnoreCase)
+                || request.Payload.StartsWith("TARGET ", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(request.Payload, request.Sign.ZDO.GetString(RequestRenderedTextKey, string.Empty), StringComparison.Ordinal))
             {
                 return;
@@ -261,7 +262,7 @@ namespace BririVel
                 if (!TryParseRequest(requested, out string query, out int amount))
                 {
                     ensureWorldStock();
-                    results.Add(BuildRequestSuggestions(id, language, requested));
+                    results.Add(BuildRequestSuggestions(id, language, query));
                     continue;
                 }
                 string result = ProcessSingleRequest(id, language, query, amount, output, stores, registry, stats, ref moves, out int locallyAvailable);
