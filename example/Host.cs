@@ -139,6 +139,8 @@ namespace BririVel.Example
         ZDO Find(string name)
         {
             if (_named.TryGetValue(name, out var zdo) && ZDOMan.instance.GetZDO(zdo.m_uid) == zdo) return zdo;
+            zdo = ZDOMan.instance.GetObjects().FirstOrDefault(candidate => candidate.m_uid.ToString() == name);
+            if (zdo != null) return zdo;
             throw new KeyNotFoundException("no piece named '" + name + "'");
         }
 
