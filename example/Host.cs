@@ -139,7 +139,9 @@ namespace BririVel.Example
         ZDO Find(string name)
         {
             if (_named.TryGetValue(name, out var zdo) && ZDOMan.instance.GetZDO(zdo.m_uid) == zdo) return zdo;
-            zdo = ZDOMan.instance.GetObjects().FirstOrDefault(candidate => candidate.m_uid.ToString() == name);
+            var position = name.Split(',');
+            zdo = ZDOMan.instance.GetObjects().FirstOrDefault(candidate => candidate.m_uid.ToString() == name
+                || (position.Length == 3 && (candidate.GetPosition() - Position(position, 0)).sqrMagnitude < 0.0001f));
             if (zdo != null) return zdo;
             throw new KeyNotFoundException("no piece named '" + name + "'");
         }

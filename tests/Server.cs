@@ -8,6 +8,10 @@ namespace BririVel.Tests
     // A server in a folder of its own: plays command scripts through the start (example/) and reads what it printed.
     internal sealed class Server
     {
+        // A warehouse MAIN: input chest, storage chests labelled Wood and Stone, an output chest and a request sign.
+        public const string Warehouse = "chest IN 0 0 0\nsign INSIGN 0 1 0.5 [WH:MAIN:IN]\nchest WOOD 4 0 0\nsign WOODLABEL 4 0.5 0.6 Wood\n"
+            + "chest STONE 8 0 0\nsign STONELABEL 8 0.5 0.6 Stone\nchest OUT -4 0 0\nsign OUTSIGN -4 1 0.5 [WH:MAIN:OUT]\nsign REQ -6 1 0.5 [WH:MAIN:REQ]\n";
+
         public Server()
         {
             Folder = Path.Combine(Path.GetTempPath(), "bririvel-" + Guid.NewGuid().ToString("N"));
@@ -16,6 +20,7 @@ namespace BririVel.Tests
 
         public string Folder { get; }
         public string ConfigFile => Path.Combine(Folder, "BepInEx", "config", "ch.bratevia.valheim.bririvel.cfg");
+        public string PluginFolder => Path.Combine(Folder, "BepInEx", "plugins", "BririVel");
 
         // Writes a setting into the settings file, as a server owner edits it before a start.
         public Server Set(string section, string key, object value)
@@ -34,30 +39,25 @@ namespace BririVel.Tests
                 UseShellExecute = false
             };
             using var process = Process.Start(start);
-            process.StandardInput.Write(script.Replace("\r", string.Empty));
+            process.StandardInput.Write(script);
             process.StandardInput.Close();
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return output;
         }
 
-        // The text of the named sign (or uid) as the last `show` printed it; null when it is not shown.
-        public static string Sign(string output, string name) => Shown(output, "sign " + name + " ");
+        // The text of a sign (by name, uid or "(x, y, z)" position) or the items of a chest, as the last `show` printed them.
+        public static string Sign(string output, string nameOrPosition) => Shown(output, "sign ", nameOrPosition);
 
-        public static string Chest(string output, string name) => Shown(output, "chest " + name + " ");
+        public static string Chest(string output, string name) => Shown(output, "chest ", name);
 
-        // Every sign text the last `show` printed.
-        public static string[] Signs(string output)
+        static string Shown(string output, string kind, string key)
         {
-            var last = output.Substring(output.LastIndexOf("> show", StringComparison.Ordinal));
-            return last.Split('\n').Where(line => line.StartsWith("sign ")).Select(line => line.Substring(line.IndexOf("): ", StringComparison.Ordinal) + 3)).ToArray();
+            var line = LastShow(output).FirstOrDefault(candidate => candidate.StartsWith(kind + key + " ", StringComparison.Ordinal)
+                || (candidate.StartsWith(kind, StringComparison.Ordinal) && candidate.Contains(" " + key + ": ")));
+            return line?.Substring(line.IndexOf("): ", StringComparison.Ordinal) + 3);
         }
 
-        static string Shown(string output, string prefix)
-        {
-            var last = output.Substring(output.LastIndexOf("> show", StringComparison.Ordinal));
-            var line = last.Split('\n').FirstOrDefault(candidate => candidate.StartsWith(prefix, StringComparison.Ordinal));
-            return line?.Substring(line.IndexOf("): ", StringComparison.Ordinal) + 3).TrimEnd('\r');
-        }
+        static string[] LastShow(string output) => output.Substring(output.LastIndexOf("> show", StringComparison.Ordinal)).Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
     }
 }
