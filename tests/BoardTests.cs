@@ -73,7 +73,7 @@ namespace BririVel.Tests
         {
             var output = new Server().Set("Display", "BoardPageSeconds", 2).Play(Server.Warehouse + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\n"
                 + "chest IN2 300 0 0\nsign INSIGN2 300 1 0.5 [WH:FAR:IN]\nchest WOOD2 304 0 0\nsign WOOD2LABEL 304 0.5 0.6 Wood\n"
-                + "put WOOD Wood 10\nput WOOD2 Wood 25\nplayer -10 2 2\nrun 7\ntext REQ Wood 20\nrun 1\nshow\nrun 1.5\nshow\nrun 1.5\nshow\n");
+                + "put WOOD Wood 10\nput WOOD2 Wood 25\nplayer -10 2 2\nrun 7\ntext REQ Wood 20\nrun 1\nshow\nrun 1\nshow\nrun 1\nshow\nrun 1\nshow\nrun 1\nshow\n");
 
             Assert.Contains("sign REQ (-6, 1, 0.5): <color=white>PARTIAL: Wood 10/20\\nFAR 25 live", output);
             Assert.Contains("(-10, 3.5, 0.5): <color=#80ffff>NETWORK\\nACTIVE", output);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using YamlDotNet.Serialization;
 
 namespace BririVel
 {
@@ -197,266 +198,79 @@ namespace BririVel
             ["stats.tracked_since"] = "ERFASST SEIT",
         };
 
-        private static readonly string[] EnglishNames = { "en", "english", "englisch", "eng" };
-        private static readonly string[] GermanNames = { "de", "german", "deutsch", "ger", "deu" };
-
-        private static readonly object SyncRoot = new object();
-        private static Dictionary<string, Dictionary<string, string>> _tables = CreateBuiltInTables();
-        private static Dictionary<string, string> _codesByName = CreateBuiltInNames();
+        private static Dictionary<string, Dictionary<string, string>> _tables = BuiltInTables();
 
         public static void Initialize(Action<string> log)
         {
-            var write = log ?? (message => { });
-            lock (SyncRoot)
+            _tables = BuiltInTables();
+            var folder = Path.Combine(BepInEx.Paths.PluginPath, "BririVel");
+            var loaded = new List<string>();
+            foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder, "*.json").OrderBy(file => file, StringComparer.OrdinalIgnoreCase) : Enumerable.Empty<string>())
             {
-                var tables = CreateBuiltInTables();
-                var codesByName = CreateBuiltInNames();
-                var loadedNames = new List<string>();
-                var folder = PluginFolder(write);
-                var folderExists = !string.IsNullOrEmpty(folder) && Directory.Exists(folder);
-                if (folderExists)
+                var name = Path.GetFileNameWithoutExtension(file);
+                try
                 {
-                    var files = new List<string>();
-                    try
-                    {
-                        files = Directory.GetFiles(folder, "*.json")
-                            .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)
-                            .ToList();
-                    }
-                    catch (Exception exception)
-                    {
-                        write("Localization: cannot list '" + folder + "': " + exception.Message);
-                    }
-
-                    foreach (var file in files)
-                    {
-                        var name = Path.GetFileNameWithoutExtension(file).Trim();
-                        if (string.IsNullOrWhiteSpace(name))
-                        {
-                            write("Localization: skipped '" + Path.GetFileName(file) + "': the file name gives no language name.");
-                            continue;
-                        }
-
-                        Dictionary<string, string> entries;
-                        try
-                        {
-                            entries = ReadJson(file);
-                        }
-                        catch (Exception exception)
-                        {
-                            write("Localization: skipped broken file '" + Path.GetFileName(file) + "': " + exception.Message
-                                + (exception.InnerException != null ? " " + exception.InnerException.Message : string.Empty));
-                            continue;
-                        }
-
-                        if (entries == null || entries.Count == 0)
-                        {
-                            write("Localization: skipped '" + Path.GetFileName(file) + "': it holds no translations.");
-                            continue;
-                        }
-
-                        var code = FindCode(codesByName, name) ?? name.ToLowerInvariant();
-                        if (!tables.TryGetValue(code, out var table))
-                        {
-                            table = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                            tables[code] = table;
-                        }
-
-                        foreach (var entry in entries)
-                        {
-                            if (!string.IsNullOrWhiteSpace(entry.Key) && entry.Value != null)
-                            {
-                                table[entry.Key.Trim()] = entry.Value;
-                            }
-                        }
-
-                        codesByName[code] = code;
-                        codesByName[name.ToLowerInvariant()] = code;
-                        loadedNames.Add(name);
-                    }
+                    // JSON is YAML too; YAML takes no tabs as indentation, and JSON holds none inside its strings.
+                    var entries = new DeserializerBuilder().Build().Deserialize<Dictionary<string, string>>(File.ReadAllText(file).Replace('\t', ' '));
+                    _tables[name.ToLowerInvariant()] = new Dictionary<string, string>(entries ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+                    loaded.Add(name);
                 }
-
-                _tables = tables;
-                _codesByName = codesByName;
-                write("Localization: built-in English, German; loaded " + loadedNames.Count + " JSON language(s)"
-                    + (loadedNames.Count > 0 ? ": " + string.Join(", ", loadedNames) : string.Empty)
-                    + (string.IsNullOrEmpty(folder) ? "." : folderExists ? " from '" + folder + "'." : " (no folder '" + folder + "')."));
+                catch (Exception exception)
+                {
+                    log("Localization: skipped '" + Path.GetFileName(file) + "': " + exception.Message);
+                }
             }
+
+            log("Localization: built-in English, German; loaded " + loaded.Count + " JSON language(s)"
+                + (loaded.Count > 0 ? ": " + string.Join(", ", loaded) : string.Empty) + " from '" + folder + "'.");
         }
 
         public static string Resolve(string language)
         {
-            if (string.IsNullOrWhiteSpace(language))
+            var name = (language ?? string.Empty).Trim().ToLowerInvariant();
+            if (name == "german" || name == "deutsch" || name == GermanCode)
             {
-                return EnglishCode;
+                return GermanCode;
             }
 
-            var codesByName = _codesByName;
-            var name = language.Trim();
-            var code = FindCode(codesByName, name);
-            if (code != null)
-            {
-                return code;
-            }
-
-            var separator = name.IndexOfAny(new[] { '-', '_' });
-            if (separator > 0)
-            {
-                code = FindCode(codesByName, name.Substring(0, separator));
-                if (code != null)
-                {
-                    return code;
-                }
-            }
-
-            return EnglishCode;
+            return _tables.ContainsKey(name) ? name : EnglishCode;
         }
 
         public static string Text(string language, string key)
         {
-            if (string.IsNullOrEmpty(key))
-            {
-                return string.Empty;
-            }
-
-            var tables = _tables;
-            if (tables.TryGetValue(Resolve(language), out var table) && table.TryGetValue(key, out var text) && text != null)
+            if (_tables.TryGetValue(Resolve(language), out var table) && table.TryGetValue(key, out var text))
             {
                 return text;
             }
 
-            if (tables.TryGetValue(EnglishCode, out var english) && english.TryGetValue(key, out var englishText) && englishText != null)
-            {
-                return englishText;
-            }
-
-            return key;
+            return EnglishTexts.TryGetValue(key, out text) ? text : key;
         }
 
         public static string Format(string language, string key, params object[] args)
         {
-            var arguments = args ?? new object[0];
-            var text = Text(language, key);
-            try
-            {
-                return string.Format(CultureInfo.InvariantCulture, text, arguments);
-            }
-            catch (FormatException)
-            {
-                var english = Text(EnglishCode, key);
-                try
-                {
-                    return string.Format(CultureInfo.InvariantCulture, english, arguments);
-                }
-                catch (FormatException)
-                {
-                    return text;
-                }
-            }
+            return string.Format(CultureInfo.InvariantCulture, Text(language, key), args);
         }
 
         public static bool StartsWithAnyTranslation(string text, params string[] keys)
         {
-            if (string.IsNullOrWhiteSpace(text) || keys == null || keys.Length == 0)
-            {
-                return false;
-            }
-
-            var trimmed = NormalizeLineBreaks(text).Trim();
-            var tables = _tables;
-            foreach (var key in keys)
-            {
-                if (string.IsNullOrEmpty(key))
-                {
-                    continue;
-                }
-
-                foreach (var table in tables.Values)
-                {
-                    if (!table.TryGetValue(key, out var translation) || string.IsNullOrEmpty(translation))
-                    {
-                        continue;
-                    }
-
-                    var fixedPart = FixedPart(translation);
-                    if (fixedPart.Length > 0 && trimmed.StartsWith(fixedPart, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return true;
-                    }
-                }
-            }
-
-            return false;
+            var trimmed = (text ?? string.Empty).Trim();
+            return keys.Any(key => _tables.Values.Any(table => table.TryGetValue(key, out var translation)
+                && FixedPart(translation).Length > 0 && trimmed.StartsWith(FixedPart(translation), StringComparison.OrdinalIgnoreCase)));
         }
 
         private static string FixedPart(string translation)
         {
-            var normalized = NormalizeLineBreaks(translation);
-            var placeholder = normalized.IndexOf('{');
-            return (placeholder >= 0 ? normalized.Substring(0, placeholder) : normalized).Trim();
+            var placeholder = translation.IndexOf('{');
+            return (placeholder >= 0 ? translation.Substring(0, placeholder) : translation).Trim();
         }
 
-        private static string NormalizeLineBreaks(string text)
+        private static Dictionary<string, Dictionary<string, string>> BuiltInTables()
         {
-            return text.Replace("\r\n", "\n").Replace('\r', '\n');
-        }
-
-        private static string FindCode(Dictionary<string, string> codesByName, string name)
-        {
-            return codesByName.TryGetValue(name.Trim(), out var code) ? code : null;
-        }
-
-        private static string PluginFolder(Action<string> write)
-        {
-            try
+            return new Dictionary<string, Dictionary<string, string>>
             {
-                var pluginPath = BepInEx.Paths.PluginPath;
-                return string.IsNullOrEmpty(pluginPath) ? null : Path.Combine(pluginPath, "BririVel");
-            }
-            catch (Exception exception)
-            {
-                write("Localization: plug-in folder unavailable, no JSON languages loaded: " + exception.Message);
-                return null;
-            }
-        }
-
-        private static Dictionary<string, string> ReadJson(string file)
-        {
-            // JSON is valid YAML; tabs are not allowed as YAML indentation, and valid JSON
-            // never holds a raw tab inside a string, so they are safe to turn into spaces.
-            var text = File.ReadAllText(file).Replace('\t', ' ');
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                return null;
-            }
-
-            var deserializer = new YamlDotNet.Serialization.DeserializerBuilder().Build();
-            return deserializer.Deserialize<Dictionary<string, string>>(text);
-        }
-
-        private static Dictionary<string, Dictionary<string, string>> CreateBuiltInTables()
-        {
-            return new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase)
-            {
-                [EnglishCode] = new Dictionary<string, string>(EnglishTexts, StringComparer.OrdinalIgnoreCase),
-                [GermanCode] = new Dictionary<string, string>(GermanTexts, StringComparer.OrdinalIgnoreCase),
+                [EnglishCode] = EnglishTexts,
+                [GermanCode] = GermanTexts,
             };
-        }
-
-        private static Dictionary<string, string> CreateBuiltInNames()
-        {
-            var codesByName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var name in EnglishNames)
-            {
-                codesByName[name] = EnglishCode;
-            }
-
-            foreach (var name in GermanNames)
-            {
-                codesByName[name] = GermanCode;
-            }
-
-            return codesByName;
         }
     }
 }

@@ -12,15 +12,8 @@ namespace BririVel
         private const string FormatHeader = "BVS1";
         private const int KeptDays = 180;
         private const int KeptItemDays = 90;
-        private const int LongestWindow = 36500;
 
         private readonly SortedDictionary<int, Day> days = new SortedDictionary<int, Day>();
-        private readonly Func<DateTime> clock;
-
-        private WarehouseStatsHistory(Func<DateTime> clock)
-        {
-            this.clock = clock;
-        }
 
         public sealed class Day
         {
@@ -70,12 +63,7 @@ namespace BririVel
 
         public static WarehouseStatsHistory Parse(string value)
         {
-            return Parse(value, () => DateTime.Now);
-        }
-
-        internal static WarehouseStatsHistory Parse(string value, Func<DateTime> clock)
-        {
-            var history = new WarehouseStatsHistory(clock);
+            var history = new WarehouseStatsHistory();
             if (string.IsNullOrWhiteSpace(value))
             {
                 return history;
@@ -145,7 +133,7 @@ namespace BririVel
 
             CurrentStock = stock;
             var today = GetOrCreateToday();
-            var total = (int)Math.Min(int.MaxValue, stock.Values.Sum(amount => (long)amount));
+            var total = stock.Values.Sum();
             if (today.Stock != total)
             {
                 today.Stock = total;
@@ -166,15 +154,13 @@ namespace BririVel
         public List<Day> Window(int days)
         {
             var today = Today();
-            var count = Math.Min(LongestWindow, Math.Max(1, days));
-            return Range(today.AddDays(1 - count), today, days);
+            return Range(today.AddDays(1 - days), today);
         }
 
         public List<Day> PreviousWindow(int days)
         {
             var today = Today();
-            var count = Math.Min(LongestWindow, Math.Max(1, days));
-            return Range(today.AddDays(1 - 2 * count), today.AddDays(-count), days);
+            return Range(today.AddDays(1 - 2 * days), today.AddDays(-days));
         }
 
         public Dictionary<string, int> SumItems(int days, bool incoming)
@@ -231,13 +217,8 @@ namespace BririVel
             return today;
         }
 
-        private List<Day> Range(DateTime first, DateTime last, int count)
+        private List<Day> Range(DateTime first, DateTime last)
         {
-            if (count <= 0)
-            {
-                return new List<Day>();
-            }
-
             var firstKey = ToKey(first);
             var lastKey = ToKey(last);
             return days.Values.Where(day => day.Key >= firstKey && day.Key <= lastKey).ToList();
@@ -248,8 +229,7 @@ namespace BririVel
             var today = Today();
             var oldestKey = ToKey(today.AddDays(1 - KeptDays));
             var oldestItemKey = ToKey(today.AddDays(1 - KeptItemDays));
-            var newestKey = ToKey(today.AddDays(1));
-            var removable = days.Keys.Where(key => key < oldestKey || key > newestKey).ToList();
+            var removable = days.Keys.Where(key => key < oldestKey).ToList();
             foreach (var key in removable)
             {
                 days.Remove(key);
@@ -266,7 +246,7 @@ namespace BririVel
 
         private DateTime Today()
         {
-            return clock().Date;
+            return DateTime.Now.Date;
         }
 
         private int TodayKey()
