@@ -22,16 +22,12 @@ namespace ServersideQoL
             _source = source;
         }
 
-        public static event Action<string> Written;
-
         public void LogInfo(object message) => Write("Info   ", message);
         public void LogWarning(object message) => Write("Warning", message);
 
         void Write(string level, object message)
         {
-            var line = "[" + level + ":" + _source + "] " + message;
-            Console.WriteLine(line);
-            Written?.Invoke(line);
+            Console.WriteLine("[" + level + ":" + _source + "] " + message);
         }
     }
 
@@ -82,16 +78,18 @@ namespace ServersideQoL
     {
         public ProcessorAttribute(string id)
         {
-            Id = id;
         }
-
-        public string Id { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RunAfterAttribute<T> : Attribute where T : Processor
+    public sealed class RunAfterAttribute<T> : Attribute, IRunAfter where T : Processor
     {
-        internal Type Other => typeof(T);
+        public Type Other => typeof(T);
+    }
+
+    interface IRunAfter
+    {
+        Type Other { get; }
     }
 
     public enum ProcessResult
@@ -103,7 +101,6 @@ namespace ServersideQoL
     [Flags]
     public enum CreatorMarkers
     {
-        None = 0,
         Processor = 1,
         PlayerIdAndMod = 2
     }
@@ -136,17 +133,14 @@ namespace ServersideQoL
 
     public sealed class ProcessorPrefabInfo<T> : ProcessorPrefabInfo where T : Component
     {
-        ProcessorPrefabInfo(GameObject prefab, T component) : base(prefab)
+        ProcessorPrefabInfo(GameObject prefab) : base(prefab)
         {
-            Component = component;
         }
 
-        public T Component { get; }
-
+        // Info for a prefab that carries the component T, else null.
         internal static ProcessorPrefabInfo<T> TryCreate(GameObject prefab)
         {
-            var component = prefab?.GetComponent<T>();
-            return component == null ? null : new ProcessorPrefabInfo<T>(prefab, component);
+            return prefab?.GetComponent<T>() == null ? null : new ProcessorPrefabInfo<T>(prefab);
         }
     }
 
@@ -304,11 +298,9 @@ namespace ServersideQoL
         void Order(Processor processor, List<Processor> ordered)
         {
             if (ordered.Contains(processor)) return;
-            foreach (var attribute in processor.GetType().GetCustomAttributes(true))
+            foreach (var attribute in processor.GetType().GetCustomAttributes(true).OfType<IRunAfter>())
             {
-                var after = attribute.GetType().IsGenericType && attribute.GetType().GetGenericTypeDefinition() == typeof(RunAfterAttribute<>)
-                    ? attribute.GetType().GetGenericArguments()[0] : null;
-                var other = after == null ? null : _processors.FirstOrDefault(candidate => candidate.GetType() == after);
+                var other = _processors.FirstOrDefault(candidate => candidate.GetType() == attribute.Other);
                 if (other != null) Order(other, ordered);
             }
             ordered.Add(processor);

@@ -20,7 +20,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
 
@@ -28,12 +27,8 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
-        public override bool Equals(object other) => other is Vector3 vector && x == vector.x && y == vector.y && z == vector.z;
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => ToString("F2");
 
         public string ToString(string format)
@@ -59,13 +54,6 @@ namespace UnityEngine
         }
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-
-        // Rotation about the vertical axis, the only one the start needs for pieces standing on the ground.
-        public static Quaternion Euler(float xDegrees, float yDegrees, float zDegrees)
-        {
-            var half = yDegrees * (float)Math.PI / 360f;
-            return new Quaternion(0f, (float)Math.Sin(half), 0f, (float)Math.Cos(half));
-        }
 
         public static Vector3 operator *(Quaternion rotation, Vector3 point)
         {
@@ -105,11 +93,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => gameObject?.GetComponent<T>();
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
