@@ -8,7 +8,7 @@ namespace BririVel.Tests
         public void J9_StockBoardSleepsWakesPagesAndTakesControls()
         {
             var output = new Server().Set("Display", "DeliveryNoticeSeconds", 2).Play(Server.Warehouse + "chest TIN 12 0 0\nsign TINLABEL 12 0.5 0.6 Tin ore\n"
-                + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\nput WOOD Wood 100\nput STONE Stone 50\nput TIN TinOre 10\nrun 6\nput IN Wood 400\nrun 2\nshow\n"
+                + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\nput WOOD Wood 100\nput STONE Stone 50\nput TIN TinOre 10\nrun 7\nput IN Wood 400\nrun 2\nshow\n"
                 + "player -10 2 2\nrun 3\nshow\nrun 13\nshow\n");
 
             var asleep = output.Substring(0, output.IndexOf("> player"));
@@ -28,7 +28,7 @@ namespace BririVel.Tests
         public void J9_BoardControlCellsFilterAndPage_AndAutoReturns()
         {
             var output = new Server().Play(Server.Warehouse + "chest TIN 12 0 0\nsign TINLABEL 12 0.5 0.6 Tin ore\nsign BOARD -10 2 0.5 [WH:MAIN:BOARD]\n"
-                + "put WOOD Wood 100\nput STONE Stone 50\nput TIN TinOre 10\nplayer -10 2 2\nrun 7\ntext -11.12,3.5,0.5 T\nrun 2\nshow\ntext -11.12,3.5,0.5 AUTO\nrun 2\nshow\n");
+                + "put WOOD Wood 100\nput STONE Stone 50\nput TIN TinOre 10\nplayer -10 2 2\nrun 8\ntext -11.12,3.5,0.5 T\nrun 2\nshow\ntext -11.12,3.5,0.5 AUTO\nrun 2\nshow\n");
 
             var filtered = output.Substring(0, output.IndexOf("AUTO"));
             Assert.Equal("<color=#ffb347>STOCK\\nT", Server.Sign(filtered, "(-11.12, 3.5, 0.5)"));
@@ -39,7 +39,7 @@ namespace BririVel.Tests
         [Fact]
         public void J10_StatisticsBoardKeepsDailyHistory_AndTakesItsControls()
         {
-            var output = new Server().Play(Server.Warehouse + "sign STATS -10 2 0.5 [WH:MAIN:STATS]\nplayer -10 2 2\nrun 7\nput IN Wood 100\nrun 2\n"
+            var output = new Server().Play(Server.Warehouse + "sign STATS -10 2 0.5 [WH:MAIN:STATS]\nplayer -10 2 2\nrun 8\nput IN Wood 100\nrun 2\n"
                 + "text REQ Wood 30\nrun 2\ntext -11.53,1.45,0.5 overview 7\nrun 2\nshow\ntext -11.02,3.5,0.5 90\nrun 2\nshow\n");
 
             var overview = output.Substring(0, output.IndexOf("> text -11.02"));
@@ -55,7 +55,7 @@ namespace BririVel.Tests
         public void J12_DeleteCleanAndIgnoreMarkers()
         {
             var output = new Server().Play(Server.Warehouse + "chest WOOD2 12 0 0\nsign WOOD2LABEL 12 0.5 0.6 Wood\nsign WOOD2IGN 12 1 -0.6 [WH:IGNORE]\n"
-                + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\nsign LONE -20 1 0 hello\nrun 6.5\nput IN Wood 30\nrun 3\nshow\n"
+                + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\nsign LONE -20 1 0 hello\nrun 7.5\nput IN Wood 30\nrun 3\nshow\n"
                 + "text -12.24,3.5,0.5 [WH:DELETE]\nsign CLEAN 1.2 1 0.5 [WH:CLEAN]\ntext LONE [WH:DELETE]\nrun 3\nshow\n");
 
             Assert.Equal("Wood 30", Server.Chest(output, "WOOD"));

@@ -10,9 +10,9 @@ namespace BririVel.Tests
             var output = new Server().Play("chest IN 0 0 0\nsign INSIGN 0 1 0.5 [WH:MAIN:IN]\\nR=40\\nLANG=German\n"
                 + "chest IN2 300 0 0\nsign INSIGN2 300 1 0.5 [WH:MAIN:IN]\nchest IN3 100 0 0\nsign INSIGN3 100 1 0.5 [WH:NEAR:IN]\n"
                 + "sign INSIGN4 600 1 0.5 [WH:LONE:IN]\nchest SMALL 1000 0 0\nsign INSIGN5 1000 1 0.5 [WH:SMALL:IN] R=5\n"
-                + "chest BIG 2000 0 0\nsign INSIGN6 2000 1 0.5 [WH:BIG:IN] R=500\nrun 6.5\nshow\nrun 28\nshow\n");
+                + "chest BIG 2000 0 0\nsign INSIGN6 2000 1 0.5 [WH:BIG:IN] R=500\nrun 7.5\nshow\nrun 30\nshow\n");
 
-            Assert.Contains("LAGER HILFE", Server.Sign(output.Substring(0, output.IndexOf("> run 28")), "(1.2, 1, 0.5)"));
+            Assert.Contains("LAGER HILFE", Server.Sign(output.Substring(0, output.IndexOf("> run 30")), "(1.2, 1, 0.5)"));
             Assert.Equal("<color=#80ffff>LAGER MAIN\\n<color=white>RADIUS 40 M\\n<color=#80ff80>ABSTAND OK\\n<color=white>REQ: HOLZ 100", Server.Sign(output, "(1.2, 1, 0.5)"));
             Assert.StartsWith("<color=#ff6666>WAREHOUSE LOCKED\\nNAME ALREADY EXISTS", Server.Sign(output, "(301.2, 1, 0.5)"));
             Assert.StartsWith("<color=#ff6666>WAREHOUSE LOCKED\\nTOO CLOSE TO MAIN: 100 M (MIN. 210 M)", Server.Sign(output, "(101.2, 1, 0.5)"));

@@ -35,7 +35,7 @@ namespace BririVel.Tests
         {
             var output = new Server().Set("Labels", "AutoLabelDelay", 5).Play("chest IN 0 0 0\nsign INSIGN 0 1 0.5 [WH:MAIN:IN]\\nLANG=German\n"
                 + "chest BLANK 4 0 0\nsign BLANKLABEL 4 0.5 0.6 -\nchest LOOSE 8 0 0\nput LOOSE Stone 40\nchest MIXED 12 0 0\nput MIXED Stone 10\nput MIXED Wood 10\n"
-                + "run 2\nput IN Wood 30\nrun 9\nshow\ntext INSIGN [WH:MAIN:IN]\nput IN Wood 5\nrun 3\nshow\n");
+                + "run 2\nput IN Wood 30\nrun 5\nput IN Wood 5\nrun 3\nshow\ntext INSIGN [WH:MAIN:IN]\nput IN Wood 5\nrun 3\nshow\n");
 
             var german = output.Substring(0, output.IndexOf("> text INSIGN"));
             Assert.Equal("<color=white>Holz", Server.Sign(german, "BLANKLABEL"));
