@@ -149,10 +149,7 @@ namespace BririVel.Example
         void Put(ZDO chest, string itemName, int amount)
         {
             var prefab = ObjectDB.instance.GetItemPrefab(itemName) ?? throw new KeyNotFoundException("no item named '" + itemName + "'");
-            var container = ZNetScene.instance.GetPrefab(chest.GetPrefab()).GetComponent<Container>() ?? throw new KeyNotFoundException("not a chest");
-            var inventory = new Inventory(container.m_name, container.m_bkg, container.m_width, container.m_height);
-            var data = chest.GetByteArray(ZDOVars.s_items);
-            if (data != null) inventory.Load(new ZPackage(data));
+            var inventory = Items(chest);
             var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_stack = amount;
             if (!inventory.AddItem(item))
@@ -176,14 +173,20 @@ namespace BririVel.Example
                     _output.WriteLine("sign " + name + " " + zdo.GetPosition().ToString("0.##") + ": " + zdo.GetString(ZDOVars.s_text).Replace("\n", "\\n"));
                 else
                 {
-                    var container = prefab.GetComponent<Container>();
-                    var inventory = new Inventory(container.m_name, container.m_bkg, container.m_width, container.m_height);
-                    var data = zdo.GetByteArray(ZDOVars.s_items);
-                    if (data != null) inventory.Load(new ZPackage(data));
-                    var items = inventory.GetAllItems().GroupBy(item => item.m_dropPrefab.name).Select(group => group.Key + " " + group.Sum(item => item.m_stack));
+                    var items = Items(zdo).GetAllItems().GroupBy(item => item.m_dropPrefab.name).Select(group => group.Key + " " + group.Sum(item => item.m_stack));
                     _output.WriteLine("chest " + name + " " + zdo.GetPosition().ToString("0.##") + ": " + string.Join(", ", items));
                 }
             }
+        }
+
+        // A chest's items as they stand in its ZDO.
+        static Inventory Items(ZDO chest)
+        {
+            var container = ZNetScene.instance.GetPrefab(chest.GetPrefab()).GetComponent<Container>() ?? throw new KeyNotFoundException("not a chest");
+            var inventory = new Inventory(container.m_name, container.m_bkg, container.m_width, container.m_height);
+            var data = chest.GetByteArray(ZDOVars.s_items);
+            if (data != null) inventory.Load(new ZPackage(data));
+            return inventory;
         }
 
         static Vector3 Position(string[] words, int start)

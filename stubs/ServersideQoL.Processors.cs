@@ -11,7 +11,7 @@ namespace ServersideQoL
 {
     public sealed class ContainerState
     {
-        IInventory _inventory;
+        ZdoInventory _inventory;
 
         internal ContainerState(ServersideQoLZDO zdo)
         {
@@ -24,7 +24,7 @@ namespace ServersideQoL
         public IInventory GetInventory()
         {
             var data = ZDO.ZDO.GetByteArray(ZDOVars.s_items);
-            if (_inventory == null || !ReferenceEquals(((ZdoInventory)_inventory).Data, data)) _inventory = new ZdoInventory(ZDO.ZDO, LoadInventory(ZDO.ZDO));
+            if (_inventory == null || !ReferenceEquals(_inventory.Data, data)) _inventory = new ZdoInventory(ZDO.ZDO, LoadInventory(ZDO.ZDO));
             return _inventory;
         }
 

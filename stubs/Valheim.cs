@@ -65,7 +65,6 @@ public sealed class ZDO
     public uint DataRevision { get; private set; }
 
     public Vector3 GetPosition() => _position;
-    public void SetPosition(Vector3 position) { _position = position; DataRevision++; }
     public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rotation) { _rotation = rotation; DataRevision++; }
     public int GetPrefab() => _prefab;
@@ -144,7 +143,6 @@ public sealed class ZNetScene
     public readonly List<GameObject> m_prefabs = new List<GameObject>();
 
     public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(prefab => prefab.name.GetStableHashCode() == hash);
-    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 }
 
 public sealed class ZNetPeer
