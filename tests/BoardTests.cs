@@ -48,6 +48,7 @@ namespace BririVel.Tests
             Assert.Equal("<color=white>Input\\n<color=#80ff80>100", Server.Sign(overview, "(-10, 3, 0.5)"));
             Assert.Equal("<color=white>Output\\n<color=#ffb347>30", Server.Sign(overview, "(-11.02, 3, 0.5)"));
             Assert.Equal("<color=white>Balance\\n<color=#80ff80>+70", Server.Sign(overview, "(-12.04, 3, 0.5)"));
+            Assert.Equal("<color=white>Moved / day\\n<color=#80ffff>18", Server.Sign(overview, "(-13.06, 3, 0.5)"));
             Assert.Equal("<color=white>PERIOD\\n90 days", Server.Sign(output, "(-11.02, 3.5, 0.5)"));
         }
 

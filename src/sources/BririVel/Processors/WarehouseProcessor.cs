@@ -76,7 +76,7 @@ namespace BririVel
                     messages.Add(Metric(language, "stats.input", FormatAmount(totalInput), "#80ff80"));
                     messages.Add(Metric(language, "stats.output", FormatAmount(totalOutput), "#ffb347"));
                     messages.Add(SignedMetric(language, "stats.balance", totalInput - totalOutput));
-                    messages.Add(Metric(language, "stats.per_day", FormatAmount(totalInput + totalOutput), "#80ffff"));
+                    messages.Add(Metric(language, "stats.per_day", FormatAmount((totalInput + totalOutput) / Math.Max(1, selectedDays)), "#80ffff"));
                     messages.Add(ItemMessage(language, "stats.top_input", incoming, "#80ff80"));
                     messages.Add(ItemMessage(language, "stats.top_output", outgoing, "#ffb347"));
                     messages.Add(Metric(language, "stats.current", FormatAmount(currentItems), "#80ffff"));
