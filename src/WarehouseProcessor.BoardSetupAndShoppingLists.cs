@@ -154,11 +154,9 @@ namespace BririVel
             var lastRendered = sign.ZDO.GetString(BoardRenderedTextKey, string.Empty);
             if (string.IsNullOrEmpty(lastRendered))
                 return;
-            var current = PlainText(sign.Vars.GetText(""));
-            var changed = current.Trim();
-            if (string.Equals(changed, lastRendered, StringComparison.Ordinal))
+            var token = PlainText(sign.Vars.GetText("")).Trim();
+            if (string.Equals(token, lastRendered, StringComparison.Ordinal))
                 return;
-            var token = changed;
             var newline = token.LastIndexOf('\n');
             if (newline >= 0)
                 token = token.Substring(newline + 1);

@@ -39,27 +39,27 @@ namespace BririVel
             var input = localNode.Input;
             ServersideQoLZDO output = null;
             var requests = new List<Request>();
-            var miscSigns = new List<ServersideQoLZDO>();
+            var infoSigns = new List<ServersideQoLZDO>();
             var statsSigns = new List<ServersideQoLZDO>();
-            var ledgerSigns = new List<ServersideQoLZDO>();
+            var boardSigns = new List<ServersideQoLZDO>();
             var labelRadius2 = ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value * ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value;
             foreach (var sign in _signs)
             {
                 var text = PlainText(sign.Vars.GetText(string.Empty));
                 var match = Marker.Match(text);
                 var requestId = sign.ZDO.GetString(RequestWarehouseKey, string.Empty);
-                var miscId = sign.ZDO.GetString(InfoWarehouseKey, string.Empty);
+                var infoId = sign.ZDO.GetString(InfoWarehouseKey, string.Empty);
                 var boardId = sign.ZDO.GetString(BoardWarehouseKey, string.Empty);
                 var statsId = sign.ZDO.GetString(StatsWarehouseKey, string.Empty);
                 var isRequestSign = !match.Success && requestId.Equals(id, StringComparison.OrdinalIgnoreCase);
-                var isMiscSign = !match.Success && miscId.Equals(id, StringComparison.OrdinalIgnoreCase);
+                var isInfoSign = !match.Success && infoId.Equals(id, StringComparison.OrdinalIgnoreCase);
                 var isBoardSign = !match.Success && boardId.Equals(id, StringComparison.OrdinalIgnoreCase);
                 var isStatsSign = !match.Success && statsId.Equals(id, StringComparison.OrdinalIgnoreCase);
-                if (!(isRequestSign || isMiscSign || isBoardSign || isStatsSign || (match.Success && match.Groups["id"].Value.Equals(id, StringComparison.OrdinalIgnoreCase)))) continue;
-                var role = isRequestSign ? "REQ" : isMiscSign ? "INFO" : isBoardSign ? "BOARD" : isStatsSign ? "STATS" : match.Groups["role"].Value.ToUpperInvariant();
+                if (!(isRequestSign || isInfoSign || isBoardSign || isStatsSign || (match.Success && match.Groups["id"].Value.Equals(id, StringComparison.OrdinalIgnoreCase)))) continue;
+                var role = isRequestSign ? "REQ" : isInfoSign ? "INFO" : isBoardSign ? "BOARD" : isStatsSign ? "STATS" : match.Groups["role"].Value.ToUpperInvariant();
                 if (role == "REQ") requests.Add(new Request(sign, isRequestSign ? PlainText(sign.Vars.GetText(string.Empty)).Trim() : match.Groups["payload"].Value.Trim()));
-                else if (role == "INFO") miscSigns.Add(sign);
-                else if (role == "BOARD") ledgerSigns.Add(sign);
+                else if (role == "INFO") infoSigns.Add(sign);
+                else if (role == "BOARD") boardSigns.Add(sign);
                 else if (role == "STATS") statsSigns.Add(sign);
                 else
                 {
@@ -104,9 +104,9 @@ namespace BririVel
             _cycleClassifyMs = stopwatch.ElapsedMilliseconds - _cycleTopologyMs;
             WhitenWarehouseLabels(stores.Concat(endpoints).Concat(ignored).Distinct().ToList(), chests, labelRadius2);
             LabelHomogeneousStores(_localStorage.Where(chest => CanManageContainer(chest, endpoints, ignored, true)).ToList(), labels, blanks, registry, language);
-            WriteWarehouseInfo(id, language, miscSigns, stores, labels, registry);
+            WriteWarehouseInfo(id, language, infoSigns, stores, labels, registry);
             WriteShoppingLists(id, language, requests.Select(request => request.Sign), stores, registry);
-            WriteWarehouseBoard(id, language, ledgerSigns, stores, registry, peers, nodes, chests, markerRadius2);
+            WriteWarehouseBoard(id, language, boardSigns, stores, registry, peers, nodes, chests, markerRadius2);
             _cycleDisplayMs = stopwatch.ElapsedMilliseconds - _cycleTopologyMs - _cycleClassifyMs;
             var moved = 0;
             var movedByItem = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);

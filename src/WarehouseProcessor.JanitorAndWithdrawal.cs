@@ -80,8 +80,8 @@ namespace BririVel
                             continue;
                         }
 
-                        var output = InventoryFor(registry, targetZdo);
-                        int movedAmount = Move(source, output, item, remainingStack);
+                        var target = InventoryFor(registry, targetZdo);
+                        int movedAmount = Move(source, target, item, remainingStack);
                         if (movedAmount <= 0)
                         {
                             continue;
@@ -130,23 +130,23 @@ namespace BririVel
                     continue;
                 }
 
-                int movedAmount = 0;
+                int removedAmount = 0;
                 foreach (var item in invalid)
                 {
                     int amount = item.m_stack;
                     if (inventory.Inventory.RemoveItem(item, amount))
                     {
-                        movedAmount += amount;
+                        removedAmount += amount;
                     }
                 }
 
-                if (movedAmount == 0)
+                if (removedAmount == 0)
                 {
                     continue;
                 }
 
                 inventory.Save();
-                removed += movedAmount;
+                removed += removedAmount;
 
                 bool empty = !inventory.Items.Any(item => item != null && item.m_stack > 0);
                 if (!empty)
@@ -179,9 +179,9 @@ namespace BririVel
                 return false;
             }
 
-            string prefab = item.m_shared.m_name ?? string.Empty;
-            if (prefab.StartsWith("$item_", StringComparison.OrdinalIgnoreCase)
-                || prefab.StartsWith("$animal_fish", StringComparison.OrdinalIgnoreCase))
+            string token = item.m_shared.m_name ?? string.Empty;
+            if (token.StartsWith("$item_", StringComparison.OrdinalIgnoreCase)
+                || token.StartsWith("$animal_fish", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -191,11 +191,11 @@ namespace BririVel
 
         private static string LocalizedItemName(ItemDrop.ItemData item, string language)
         {
-            string prefab = item?.m_shared?.m_name;
+            string token = item?.m_shared?.m_name;
             Dictionary<string, string> names = WarehouseLocalization.Resolve(language) == "de" ? GermanDisplayNames : EnglishDisplayNames;
 
-            return !string.IsNullOrEmpty(prefab) && names.TryGetValue(prefab, out string language_name)
-                ? language_name
+            return !string.IsNullOrEmpty(token) && names.TryGetValue(token, out string name)
+                ? name
                 : ItemName(item);
         }
 

@@ -215,10 +215,10 @@ namespace BririVel
             }
             created.Fields<Piece>().Set(x => x.m_canBeRemoved, true);
             created.Vars.SetText($"<color=white>{label}");
-            var cp = chest.ZDO.GetPosition();
-            created.ZDO.Set(AutoChestXKey, cp.x);
-            created.ZDO.Set(AutoChestYKey, cp.y);
-            created.ZDO.Set(AutoChestZKey, cp.z);
+            var chestPosition = chest.ZDO.GetPosition();
+            created.ZDO.Set(AutoChestXKey, chestPosition.x);
+            created.ZDO.Set(AutoChestYKey, chestPosition.y);
+            created.ZDO.Set(AutoChestZKey, chestPosition.z);
             created.ZDO.Set(AutoLabelManagedKey, true);
             created.ZDO.Set(AutoLabelItemKey, item?.m_shared?.m_name ?? string.Empty);
             if (_signs.Add(created))

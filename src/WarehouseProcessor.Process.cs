@@ -178,8 +178,8 @@ namespace BririVel
             if (!string.IsNullOrWhiteSpace(boardId))
             {
                 var boardGroup = zdo.ZDO.GetString(BoardGroupKey, string.Empty);
-                var cap0 = zdo.ZDO.GetInt(BoardCellKey, -1);
-                CaptureBoardControlInput(zdo, boardGroup, cap0);
+                var cell = zdo.ZDO.GetInt(BoardCellKey, -1);
+                CaptureBoardControlInput(zdo, boardGroup, cell);
                 if (!string.IsNullOrWhiteSpace(boardGroup))
                 {
                     if (_signs.Any(sign => sign.ZDO.GetString(BoardGroupKey, string.Empty) == boardGroup && sign.ZDO.GetInt(BoardCellKey, -1) == 12))
@@ -203,8 +203,8 @@ namespace BririVel
                         return ProcessResult.Destroyed;
                     }
                 }
-                if (cap0 == 12) EnsureBoard(zdo, boardId);
-                if (cap0 == 12) ProcessWarehouse(boardId, peers);
+                if (cell == 12) EnsureBoard(zdo, boardId);
+                if (cell == 12) ProcessWarehouse(boardId, peers);
                 return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value / 2f)));
             }
             if (!string.IsNullOrWhiteSpace(statsId))

@@ -19,7 +19,7 @@ namespace BririVel
         private Boolean RefreshPersistedWorldStockIndex(Single markerRange2)
         {
             Stopwatch totalWatch = Stopwatch.StartNew();
-            Int64 objectScanMs = 0, signCollectMs = 0, insideWatchMs = 0;
+            Int64 objectScanMs = 0, signCollectMs = 0, inventoryDecodeMs = 0;
             try
             {
                 System.Collections.IDictionary objectsByID = typeof(ZDOMan).GetField("m_objectsByID", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(ZDOMan.instance) as System.Collections.IDictionary;
@@ -84,15 +84,15 @@ namespace BririVel
                 }
 
                 Single labelRange2 = ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value * ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value;
-                HashSet<ZDO> helperOwned = new HashSet<ZDO>();
+                HashSet<ZDO> labelledChests = new HashSet<ZDO>();
                 foreach (PersistedSign sign in persistedSigns)
                 {
                     String text = sign.Text ?? String.Empty;
                     Boolean ordinarySign = !Marker.IsMatch(text) && !IgnoreMarker.IsMatch(text) && !DeleteMarker.IsMatch(text) && !CleanMarker.IsMatch(text) && !sign.Zdo.GetBool(HelpChildKey, false) && String.IsNullOrWhiteSpace(sign.Zdo.GetString(RequestWarehouseKey, String.Empty)) && String.IsNullOrWhiteSpace(sign.Zdo.GetString(InfoWarehouseKey, String.Empty)) && String.IsNullOrWhiteSpace(sign.Zdo.GetString(BoardWarehouseKey, String.Empty)) && String.IsNullOrWhiteSpace(sign.Zdo.GetString(StatsWarehouseKey, String.Empty));
                     if (ordinarySign)
                     {
-                        ZDO helperContainer = spatial.Nearest(sign.Zdo, labelRange2);
-                        if (helperContainer != null) helperOwned.Add(helperContainer);
+                        ZDO labelledChest = spatial.Nearest(sign.Zdo, labelRange2);
+                        if (labelledChest != null) labelledChests.Add(labelledChest);
                     }
                 }
 
@@ -102,7 +102,7 @@ namespace BririVel
                     .GroupBy(candidate => candidate.Id, StringComparer.OrdinalIgnoreCase)
                     .Select(group => group.First())
                     .ToList();
-                HashSet<ZDO> eligibleStorage = new HashSet<ZDO>(helperOwned.Where(chest => !endpoints.Contains(chest) && !ignored.Contains(chest) && validNodes.Any(node => (chest.GetPosition() - node.Input.GetPosition()).sqrMagnitude <= node.Radius * node.Radius)));
+                HashSet<ZDO> eligibleStorage = new HashSet<ZDO>(labelledChests.Where(chest => !endpoints.Contains(chest) && !ignored.Contains(chest) && validNodes.Any(node => (chest.GetPosition() - node.Input.GetPosition()).sqrMagnitude <= node.Radius * node.Radius)));
                 List<PersistedContainer> persistedContainers = new List<PersistedContainer>(eligibleStorage.Count);
                 foreach (ZDO chest in eligibleStorage)
                 {
@@ -112,7 +112,7 @@ namespace BririVel
                     if (container != null) persistedContainers.Add(container);
                 }
 
-                insideWatchMs = totalWatch.ElapsedMilliseconds - objectScanMs - signCollectMs;
+                inventoryDecodeMs = totalWatch.ElapsedMilliseconds - objectScanMs - signCollectMs;
                 Boolean refreshed = false;
                 DateTime now = DateTime.UtcNow;
                 foreach (PersistedWarehouse node in validNodes)
@@ -143,7 +143,7 @@ namespace BririVel
                         $"{persistedContainers.Count}/{eligibleStorage.Count} eligible stocked container(s), " +
                         $"{zdos.Count} world objects, {persistedSigns.Count} signs; " +
                         $"{totalWatch.ElapsedMilliseconds} ms (scan {objectScanMs}, " +
-                        $"signs {signCollectMs}, inventory decode {insideWatchMs}).");
+                        $"signs {signCollectMs}, inventory decode {inventoryDecodeMs}).");
                 }
                 return refreshed;
             }

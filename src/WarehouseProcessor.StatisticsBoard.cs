@@ -160,7 +160,7 @@ namespace BririVel
                     WriteBoardCell(cells, i + 4, $"<color=white>{item.Name}\n<color={item.Color}>{item.Value}");
                 }
 
-                if (cells.TryGetValue(-2, out ServersideQoLZDO buttons))
+                if (cells.TryGetValue(-2, out ServersideQoLZDO controlSign))
                 {
                     string status = control == null
                         ? "<color=#80ffff>" + WarehouseLocalization.Text(language, "stats.control") + "\n<color=white>E: 1-90 AUTO"

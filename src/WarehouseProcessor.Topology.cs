@@ -68,13 +68,13 @@ namespace BririVel
                     string existing = sign.ZDO.GetString(key, string.Empty);
                     if (!string.IsNullOrWhiteSpace(existing) && !existingIds.Contains(existing) && SetWarehouseKey(sign, key, target.Id)) { recovered += 1; }
                 }
-                Match toggle = Marker.Match(PlainText(sign.Vars.GetText()));
-                if (toggle.Success && !toggle.Groups["role"].Value.Equals("IN", StringComparison.OrdinalIgnoreCase))
+                Match marker = Marker.Match(PlainText(sign.Vars.GetText()));
+                if (marker.Success && !marker.Groups["role"].Value.Equals("IN", StringComparison.OrdinalIgnoreCase))
                 {
-                    string fromId = toggle.Groups["id"].Value.Trim();
+                    string fromId = marker.Groups["id"].Value.Trim();
                     if (!fromId.Equals(target.Id, StringComparison.OrdinalIgnoreCase) && !existingIds.Contains(fromId))
                     {
-                        string role = toggle.Groups["role"].Value.ToUpperInvariant();
+                        string role = marker.Groups["role"].Value.ToUpperInvariant();
                         string roleKey = role == "OUT" ? null
                             : role == "REQ" ? RequestWarehouseKey
                             : role == "INFO" ? InfoWarehouseKey
@@ -84,7 +84,7 @@ namespace BririVel
                         if (role == "OUT" || roleKey != null)
                         {
                             if (!sign.IsOwnerOrUnassigned()) { sign.ClaimOwnership(); }
-                            sign.Vars.SetText("[WH:" + target.Id + ":" + role + "]" + toggle.Groups["payload"].Value);
+                            sign.Vars.SetText("[WH:" + target.Id + ":" + role + "]" + marker.Groups["payload"].Value);
                             if (roleKey != null) { SetWarehouseKey(sign, roleKey, target.Id); }
                             recovered += 1;
                         }
@@ -208,13 +208,13 @@ namespace BririVel
                         Logger.LogWarning($"IN '{id}' rejected: no input chest found within {Mathf.Sqrt(markerRange2):0.#} m.");
                         continue;
                     }
-                    int payloadCount = signs.Count(other =>
+                    int infrastructure = signs.Count(other =>
                         (other.Zdo.GetString(BoardWarehouseKey, string.Empty).Equals(id, StringComparison.OrdinalIgnoreCase)
                         || other.Zdo.GetString(StatsWarehouseKey, string.Empty).Equals(id, StringComparison.OrdinalIgnoreCase)
                         || other.Zdo.GetString(RequestWarehouseKey, string.Empty).Equals(id, StringComparison.OrdinalIgnoreCase)
                         || other.Zdo.GetString(InfoWarehouseKey, string.Empty).Equals(id, StringComparison.OrdinalIgnoreCase))
                         && (other.Zdo.GetPosition() - input.GetPosition()).sqrMagnitude <= 120f * 120f);
-                    warehouses.Add(new PersistedInputCandidate(id, persisted.Zdo, input, payloadCount, persisted.Zdo.GetBool(InputCanonicalKey, false)));
+                    warehouses.Add(new PersistedInputCandidate(id, persisted.Zdo, input, infrastructure, persisted.Zdo.GetBool(InputCanonicalKey, false)));
                 }
 
                 List<PersistedInputCandidate> accepted = new List<PersistedInputCandidate>();

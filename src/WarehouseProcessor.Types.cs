@@ -25,7 +25,7 @@ namespace BririVel
         }
         #endregion
 
-        #region Settings
+        #region State types
 
         private sealed class PendingLabel
         {
