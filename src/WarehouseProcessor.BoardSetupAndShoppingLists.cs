@@ -37,7 +37,7 @@ namespace BririVel
             int removedDuplicates = 0;
             foreach (var duplicates in boardSigns.GroupBy(x => x.ZDO.GetInt(BoardCellKey, -1)))
             {
-                var keep = duplicates.Key == 12 && duplicates.Contains(anchor) ? anchor : duplicates.First();
+                var keep = duplicates.Key == BoardAnchorCell && duplicates.Contains(anchor) ? anchor : duplicates.First();
                 foreach (var duplicate in duplicates.Where(x => x != keep).ToList())
                 {
                     _signs.Remove(duplicate);
@@ -55,12 +55,12 @@ namespace BririVel
             var rotation = anchor.ZDO.GetRotation();
             var middle = anchor.ZDO.GetPosition();
             int created = 0;
-            for (int cell = 0; cell < 16; cell++)
+            for (int cell = 0; cell < BoardCellCount; cell++)
             {
-                if (cell == 12 || occupied.ContainsKey(cell))
+                if (cell == BoardAnchorCell || occupied.ContainsKey(cell))
                     continue;
-                int column = cell % 4;
-                int row = cell / 4;
+                int column = cell % BoardColumns;
+                int row = cell / BoardColumns;
                 var position = middle + rotation * new UnityEngine.Vector3(column * -1.12f, (3 - row) * 0.5f, 0);
                 var sign = PlacePiece(position, Prefabs.Sign, rotation, CreatorMarkers.Processor);
                 if (sign == null)
@@ -104,12 +104,12 @@ namespace BririVel
             var rotation = anchor.ZDO.GetRotation();
             var middle = anchor.ZDO.GetPosition();
             int created = 0;
-            for (int cell = 0; cell < 16; cell++)
+            for (int cell = 0; cell < StatsCellCount; cell++)
             {
-                if (cell == 12 || occupied.ContainsKey(cell))
+                if (cell == StatsAnchorCell || occupied.ContainsKey(cell))
                     continue;
-                int column = cell % 4;
-                int row = cell / 4;
+                int column = cell % StatsColumns;
+                int row = cell / StatsColumns;
                 var position = middle + rotation * new UnityEngine.Vector3(column * -1.02f, (3 - row) * 0.5f, 0);
                 var sign = PlacePiece(position, Prefabs.Sign, rotation, CreatorMarkers.Processor);
                 if (sign == null)

@@ -154,7 +154,7 @@ namespace BririVel
                 })
                 .Where(x => x.Amount != 0)
                 .OrderByDescending(x => Math.Abs(x.Amount)).ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)
-                .Take(12).ToList();
+                .Take(BoardPageSize).ToList();
         }
 
         private static void WriteBoardMessage(Dictionary<int, ServersideQoLZDO> cells, string id, string language, string heading, List<BoardMessage> messages,
@@ -164,7 +164,7 @@ namespace BririVel
             WriteBoardCell(cells, 1, "<color=#ffb347>" + heading);
             WriteBoardCell(cells, 2, "<color=white>" + WarehouseLocalization.Text(language, "board.positions") + "\n" + messages.Count);
             WriteBoardCell(cells, 3, "<color=" + capacityColor + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + capacityLabel);
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < BoardPageSize; i++)
             {
                 string text = i < messages.Count
                     ? "<color=white>" + messages[i].Name + "\n<color=" + messages[i].Color + ">" + messages[i].Value
@@ -175,15 +175,15 @@ namespace BririVel
 
         private static void WriteRequestSearchBoard(Dictionary<int, ServersideQoLZDO> cells, string id, string language, RequestSearchNotice search, string capacityColor, string capacityLabel)
         {
-            int pages = Math.Max(1, (search.Matches.Count + 11) / 12);
+            int pages = Math.Max(1, (search.Matches.Count + BoardPageSize - 1) / BoardPageSize);
             double seconds = pages == 1 ? 10.0 : 8.0;
             int page = Math.Min(pages - 1, (int)((DateTime.UtcNow - search.StartedAt).TotalSeconds / seconds) % pages);
-            List<RequestSuggestion> visible = search.Matches.Skip(page * 12).Take(12).ToList();
+            List<RequestSuggestion> visible = search.Matches.Skip(page * BoardPageSize).Take(BoardPageSize).ToList();
             WriteBoardCell(cells, 0, "<color=#80ffff>" + WarehouseLocalization.Text(language, "board.warehouse") + "\n" + id.ToUpperInvariant());
             WriteBoardCell(cells, 1, "<color=#ffb347>" + WarehouseLocalization.Text(language, "request.suggestions") + "\n" + search.Query.ToUpperInvariant());
             WriteBoardCell(cells, 2, "<color=white>" + WarehouseLocalization.Text(language, "board.page") + "\n" + (page + 1) + " / " + pages);
             WriteBoardCell(cells, 3, "<color=" + capacityColor + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + capacityLabel);
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < BoardPageSize; i++)
             {
                 string text = "<color=white>-";
                 if (i < visible.Count)

@@ -453,7 +453,7 @@ namespace BririVel
                 return WarehouseLocalization.Format(language, "request.not_found", query);
             }
 
-            int pageCount = Math.Max(1, (matches.Count + 12 - 1) / 12);
+            int pageCount = Math.Max(1, (matches.Count + BoardPageSize - 1) / BoardPageSize);
             double displaySeconds = pageCount == 1 ? 10d : pageCount * 8d * 3d;
             _requestSearchNotices[localId] = new RequestSearchNotice(query, matches, DateTime.UtcNow, DateTime.UtcNow.AddSeconds(displaySeconds));
             return WarehouseLocalization.Format(language, "request.shown_on_board", query, matches.Count);

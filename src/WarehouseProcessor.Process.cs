@@ -80,7 +80,7 @@ namespace BririVel
                 boardId = match.Groups["id"].Value;
                 zdo.ZDO.Set(BoardWarehouseKey, boardId);
                 if (string.IsNullOrWhiteSpace(zdo.ZDO.GetString(BoardGroupKey, string.Empty))) zdo.ZDO.Set(BoardGroupKey, Guid.NewGuid().ToString("N"));
-                zdo.ZDO.Set(BoardCellKey, 12);
+                zdo.ZDO.Set(BoardCellKey, BoardAnchorCell);
                 EnsureBoard(zdo, boardId);
             }
             if (match.Success && match.Groups["role"].Value.Equals("STATS", StringComparison.OrdinalIgnoreCase))
@@ -88,7 +88,7 @@ namespace BririVel
                 statsId = match.Groups["id"].Value;
                 zdo.ZDO.Set(StatsWarehouseKey, statsId);
                 if (string.IsNullOrWhiteSpace(zdo.ZDO.GetString(StatsGroupKey, string.Empty))) zdo.ZDO.Set(StatsGroupKey, Guid.NewGuid().ToString("N"));
-                zdo.ZDO.Set(StatsCellKey, 12);
+                zdo.ZDO.Set(StatsCellKey, StatsAnchorCell);
                 EnsureStatsBoard(zdo, statsId);
             }
             if (match.Success && match.Groups["role"].Value.Equals("IN", StringComparison.OrdinalIgnoreCase))
@@ -182,7 +182,7 @@ namespace BririVel
                 CaptureBoardControlInput(zdo, boardGroup, cell);
                 if (!string.IsNullOrWhiteSpace(boardGroup))
                 {
-                    if (_signs.Any(sign => sign.ZDO.GetString(BoardGroupKey, string.Empty) == boardGroup && sign.ZDO.GetInt(BoardCellKey, -1) == 12))
+                    if (_signs.Any(sign => sign.ZDO.GetString(BoardGroupKey, string.Empty) == boardGroup && sign.ZDO.GetInt(BoardCellKey, -1) == BoardAnchorCell))
                     {
                         _orphanBoardSeenAt.Remove(boardGroup);
                     }
@@ -203,8 +203,8 @@ namespace BririVel
                         return ProcessResult.Destroyed;
                     }
                 }
-                if (cell == 12) EnsureBoard(zdo, boardId);
-                if (cell == 12) ProcessWarehouse(boardId, peers);
+                if (cell == BoardAnchorCell) EnsureBoard(zdo, boardId);
+                if (cell == BoardAnchorCell) ProcessWarehouse(boardId, peers);
                 return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value / 2f)));
             }
             if (!string.IsNullOrWhiteSpace(statsId))
@@ -218,14 +218,14 @@ namespace BririVel
                         _signs.Remove(sign);
                         sign.Destroy();
                     }
-                    zdo.ZDO.Set(StatsCellKey, 12);
+                    zdo.ZDO.Set(StatsCellKey, StatsAnchorCell);
                     _statsReadyGroups.Remove(statsGroup);
                     _statsEnsurePendingAt.Remove(statsGroup);
                     Logger.LogInfo($"Warehouse '{statsId}': migrated 3x3 statistics board to 4x4.");
-                    cell = 12;
+                    cell = StatsAnchorCell;
                 }
-                if (cell == 12) EnsureStatsBoard(zdo, statsId);
-                if (cell == 12 || zdo.ZDO.GetBool(StatsControlKey, false)) ProcessWarehouse(statsId, peers);
+                if (cell == StatsAnchorCell) EnsureStatsBoard(zdo, statsId);
+                if (cell == StatsAnchorCell || zdo.ZDO.GetBool(StatsControlKey, false)) ProcessWarehouse(statsId, peers);
                 return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value / 2f)));
             }
             if (match.Success || IgnoreMarker.IsMatch(plain))

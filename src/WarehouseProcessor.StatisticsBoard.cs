@@ -15,7 +15,7 @@ namespace BririVel
             foreach (IGrouping<string,ServersideQoLZDO> group in statsSigns.Where(x => !string.IsNullOrWhiteSpace(x.ZDO.GetString(StatsGroupKey, string.Empty))).GroupBy(x => x.ZDO.GetString(StatsGroupKey, string.Empty)))
             {
                 Dictionary<int,ServersideQoLZDO> cells = group.GroupBy(x => x.ZDO.GetInt(StatsCellKey, -1)).ToDictionary(x => x.Key, x => x.First());
-                if (!cells.TryGetValue(12, out _)) continue;
+                if (!cells.TryGetValue(StatsAnchorCell, out _)) continue;
 
                 CaptureStatsControls(group.Key, cells);
                 StatsControl control = null;

@@ -86,8 +86,8 @@ namespace BririVel
                     WriteBoardCell(panelByCell, 1, "<color=#8090a0>" + WarehouseLocalization.Text(language, "board.display_sleeping"));
                     WriteBoardCell(panelByCell, 2, "<color=white>" + WarehouseLocalization.Format(language, "board.wake", wakeDistance.ToString("0.#", CultureInfo.InvariantCulture)));
                     WriteBoardCell(panelByCell, 3, "<color=" + capacityColor + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + capacityValue);
-                    SleepDisplayPolicy.Layout sleepWord = SleepDisplayPolicy.Create(WarehouseLocalization.Text(language, "board.sleep_word"), 12);
-                    for (int cell = 0; cell < 12; cell++)
+                    SleepDisplayPolicy.Layout sleepWord = SleepDisplayPolicy.Create(WarehouseLocalization.Text(language, "board.sleep_word"), BoardPageSize);
+                    for (int cell = 0; cell < BoardPageSize; cell++)
                     {
                         string sleepColor = cell < sleepWord.LabelLength ? "#80ffff" : "#8090a0";
                         WriteBoardCell(panelByCell, cell + 4, "<color=" + sleepColor + "><size=200%>" + sleepWord.Text[cell]);
@@ -156,7 +156,7 @@ namespace BririVel
                 }
 
                 bool showNetwork = control == null && network.Count(x => x.Valid) > 1;
-                int warehousePageCount = Math.Max(1, (filteredEntries.Count + 11) / 12) + (showNetwork ? 1 : 0);
+                int warehousePageCount = Math.Max(1, (filteredEntries.Count + BoardPageSize - 1) / BoardPageSize) + (showNetwork ? 1 : 0);
                 double pageSeconds = Math.Max(2f, ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value);
                 int pageIndex = control == null
                     ? (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds / pageSeconds) % warehousePageCount
@@ -169,7 +169,7 @@ namespace BririVel
                     WriteBoardCell(panelByCell, 1, "<color=white>" + WarehouseLocalization.Text(language, "network.local") + "\n" + id.ToUpperInvariant());
                     WriteBoardCell(panelByCell, 2, "<color=white>" + WarehouseLocalization.Text(language, "board.page") + "\n1 / " + warehousePageCount);
                     WriteBoardCell(panelByCell, 3, "<color=" + capacityColor + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + capacityValue);
-                    for (int cell = 0; cell < 12; cell++)
+                    for (int cell = 0; cell < BoardPageSize; cell++)
                     {
                         string value = cell < overview.Rows.Count
                             ? "<color=white>" + overview.Rows[cell].Name + "\n<color=" + overview.Rows[cell].Color + ">" + overview.Rows[cell].Value
@@ -181,8 +181,8 @@ namespace BririVel
 
                 int warehousePage = pageIndex - (showNetwork ? 1 : 0);
                 List<StockEntry> page = filteredEntries
-                    .Skip(warehousePage * 12)
-                    .Take(12)
+                    .Skip(warehousePage * BoardPageSize)
+                    .Take(BoardPageSize)
                     .ToList();
                 string letters = page.Count == 0
                     ? WarehouseLocalization.Text(language, "board.no_matches")
@@ -196,7 +196,7 @@ namespace BririVel
                 WriteBoardCell(panelByCell, 2, "<color=" + boardColor + ">" + WarehouseLocalization.Text(language, "board.page") + "\n"
                     + (pageIndex + 1) + " / " + warehousePageCount);
                 WriteBoardCell(panelByCell, 3, "<color=" + capacityColor + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + capacityValue);
-                for (int cell = 0; cell < 12; cell++)
+                for (int cell = 0; cell < BoardPageSize; cell++)
                 {
                     string value = cell < page.Count
                         ? "<color=white>" + page[cell].Name + "\n<color=#80ffff>" + FormatAmount(page[cell].Amount)

@@ -18,7 +18,7 @@ namespace BririVel
         {
             List<WarehouseNode> inputs = network.Where(node => node.Valid).ToList();
             if (inputs.Count == 0) { return; }
-            float maxDistance2 = 50f * 50f;
+            float maxDistance2 = GroupRecoveryDistance * GroupRecoveryDistance;
             HashSet<string> existingIds = new HashSet<string>(inputs.Select(node => node.Id), StringComparer.OrdinalIgnoreCase);
             foreach (ServersideQoLZDO sign in _signs)
             {
@@ -37,7 +37,7 @@ namespace BririVel
                 .GroupBy(sign => sign.ZDO.GetString(BoardGroupKey, string.Empty))
                 .ToList())
             {
-                WarehouseNode target = NearestUnambiguousWarehouse(group.FirstOrDefault(sign => sign.ZDO.GetInt(BoardCellKey, -1) == 12), inputs, maxDistance2);
+                WarehouseNode target = NearestUnambiguousWarehouse(group.FirstOrDefault(sign => sign.ZDO.GetInt(BoardCellKey, -1) == BoardAnchorCell), inputs, maxDistance2);
                 if (target == null) { continue; }
                 foreach (ServersideQoLZDO sign in group)
                 {
@@ -50,7 +50,7 @@ namespace BririVel
                 .GroupBy(sign => sign.ZDO.GetString(StatsGroupKey, string.Empty))
                 .ToList())
             {
-                WarehouseNode target = NearestUnambiguousWarehouse(group.FirstOrDefault(sign => sign.ZDO.GetInt(StatsCellKey, -1) == 12), inputs, maxDistance2);
+                WarehouseNode target = NearestUnambiguousWarehouse(group.FirstOrDefault(sign => sign.ZDO.GetInt(StatsCellKey, -1) == StatsAnchorCell), inputs, maxDistance2);
                 if (target == null) { continue; }
                 foreach (ServersideQoLZDO sign in group)
                 {

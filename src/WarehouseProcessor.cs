@@ -105,7 +105,7 @@ namespace BririVel
             WarehouseLocalization.Initialize(message => Logger.LogInfo(message));
             LoadGermanNames();
             Logger.LogInfo(
-                "BririVel 2.0.0: localization, configurable capacity alerts, player-safe input ownership, solo-friendly visit deltas, target stock shopping list, delivery confirmation, automatic IN help sign, interactive rotating 4x4 stock board, rolling 4x4 statistics board, persistent linked automatic signs, safe transfers and multi-item withdrawal initialized; " +
+                "BririVel " + WarehousePlugin.Version + ": localization, configurable capacity alerts, player-safe input ownership, solo-friendly visit deltas, target stock shopping list, delivery confirmation, automatic IN help sign, interactive rotating 4x4 stock board, rolling 4x4 statistics board, persistent linked automatic signs, safe transfers and multi-item withdrawal initialized; " +
                 $"{GermanNames.Count} EN/DE item names loaded.");
             Logger.LogInfo("Performance revision spatial-local-20260923: local labels, spatial links, coalesced scheduling, on-demand world reads.");
         }
@@ -140,7 +140,7 @@ namespace BririVel
                 System.IO.Directory.CreateDirectory(folder);
                 System.IO.File.WriteAllText(
                     _performanceLogPath,
-                    "BririVel 2.0.0 performance log\r\n" +
+                    "BririVel " + WarehousePlugin.Version + " performance log\r\n" +
                     $"Started UTC: {System.DateTime.UtcNow:O}\r\n" +
                     "Revision: spatial-local-20260923; SUMMARY phase times are independent maxima; SLOW sampled at most once per 10s; skipped means throttled callbacks, not failed work.\r\n" +
                     "UTC | kind | warehouse | state | cycles | skipped | avg_ms | max_ms | topology_ms | classify_ms | display_ms | transfer_ms | containers | signs | stores | inventory_reads | peers | ping_avg_ms | ping_max_ms | local_quality_min | remote_quality_min | out_Bps | in_Bps\r\n",
