@@ -6,7 +6,7 @@ namespace BririVel
     {
         public static int TransferAmount(int stack, int wanted, int maxStack, int compatibleSpace, int emptySlots)
         {
-            var freeSpace = (long)Math.Max(0, compatibleSpace) + (long)Math.Max(0, emptySlots) * Math.Max(0, maxStack);
+            var freeSpace = Math.Max(0, compatibleSpace) + (long)Math.Max(0, emptySlots) * Math.Max(0, maxStack);
             var amount = Math.Min(Math.Min(stack, wanted), freeSpace);
             return (int)Math.Max(0L, amount);
         }

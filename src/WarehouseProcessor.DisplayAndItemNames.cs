@@ -146,10 +146,8 @@ namespace BririVel
             return before.Keys.Union(after.Keys, StringComparer.OrdinalIgnoreCase)
                 .Select(key =>
                 {
-                    StockEntry old;
-                    StockEntry current;
-                    old = before.TryGetValue(key, out old) ? old : null;
-                    current = after.TryGetValue(key, out current) ? current : null;
+                    before.TryGetValue(key, out StockEntry old);
+                    after.TryGetValue(key, out StockEntry current);
                     return new StockChange(current?.Name ?? old?.Name ?? key, (current?.Amount ?? 0) - (old?.Amount ?? 0));
                 })
                 .Where(x => x.Amount != 0)

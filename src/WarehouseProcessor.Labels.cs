@@ -396,8 +396,7 @@ namespace BririVel
 
         private bool IsPrivateContainer(ServersideQoLZDO chest)
         {
-            var prefab = Processor.GetPrefabInfo(chest);
-            return WarehouseContainerPolicy.IsPrivatePrefab(prefab.PrefabName);
+            return WarehouseContainerPolicy.IsPrivatePrefab(Processor.GetPrefabInfo(chest).PrefabName);
         }
 
         private bool CanManageContainer(ServersideQoLZDO chest, HashSet<ServersideQoLZDO> endpoints, HashSet<ServersideQoLZDO> ignored, bool hasStorageSign)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Text;
 using System.Text.RegularExpressions;
 using BepInEx;
@@ -17,7 +16,7 @@ namespace BririVel
     {
         protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, ProcessorPrefabInfo<Sign> prefabInfo)
         {
-            zdo.Fields<Piece>().Set(() => (Expression<Func<Piece, bool>>)(x => x.m_canBeRemoved), true);
+            zdo.Fields<Piece>().Set(() => x => x.m_canBeRemoved, true);
             var plain = PlainText(zdo.Vars.GetText(""));
             if (CleanMarker.IsMatch(plain))
             {

@@ -284,8 +284,7 @@ namespace BririVel
 
         private static void WriteRequestText(ServersideQoLZDO sign, String text)
         {
-            String rendered = PlainText(text).Trim();
-            sign.ZDO.Set(RequestRenderedTextKey, rendered);
+            sign.ZDO.Set(RequestRenderedTextKey, PlainText(text).Trim());
             if (string.Equals(sign.Vars.GetText(), text, StringComparison.Ordinal))
             {
                 return;
