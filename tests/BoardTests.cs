@@ -5,7 +5,7 @@ namespace BririVel.Tests
     public sealed class BoardTests
     {
         [Fact]
-        public void J9_StockBoardSleepsWakesPagesAndTakesControls()
+        public void StockBoardSleepsWakesPagesAndTakesControls()
         {
             var output = new Server().Set("Display", "DeliveryNoticeSeconds", 2).Play(Server.Warehouse + "chest TIN 12 0 0\nsign TINLABEL 12 0.5 0.6 Tin ore\n"
                 + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\nput WOOD Wood 100\nput STONE Stone 50\nput TIN TinOre 10\nrun 7\nput IN Wood 400\nrun 2\nshow\n"
@@ -25,7 +25,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J9_BoardControlCellsFilterAndPage_AndAutoReturns()
+        public void BoardControlCellsFilterAndPage_AndAutoReturns()
         {
             var output = new Server().Play(Server.Warehouse + "chest TIN 12 0 0\nsign TINLABEL 12 0.5 0.6 Tin ore\nsign BOARD -10 2 0.5 [WH:MAIN:BOARD]\n"
                 + "put WOOD Wood 100\nput STONE Stone 50\nput TIN TinOre 10\nplayer -10 2 2\nrun 8\ntext -11.12,3.5,0.5 T\nrun 2\nshow\ntext -11.12,3.5,0.5 AUTO\nrun 2\nshow\n");
@@ -37,7 +37,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J10_StatisticsBoardKeepsDailyHistory_AndTakesItsControls()
+        public void StatisticsBoardKeepsDailyHistory_AndTakesItsControls()
         {
             var output = new Server().Play(Server.Warehouse + "sign STATS -10 2 0.5 [WH:MAIN:STATS]\nplayer -10 2 2\nrun 8\nput IN Wood 100\nrun 2\n"
                 + "text REQ Wood 30\nrun 2\ntext -11.53,1.45,0.5 overview 7\nrun 2\nshow\ntext -11.02,3.5,0.5 90\nrun 2\nshow\n");
@@ -53,7 +53,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J12_DeleteCleanAndIgnoreMarkers()
+        public void DeleteCleanAndIgnoreMarkers()
         {
             var output = new Server().Play(Server.Warehouse + "chest WOOD2 12 0 0\nsign WOOD2LABEL 12 0.5 0.6 Wood\nsign WOOD2IGN 12 1 -0.6 [WH:IGNORE]\n"
                 + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\nsign LONE -20 1 0 hello\nrun 7.5\nput IN Wood 30\nrun 3\nshow\n"
@@ -70,7 +70,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J13_NetworkListsRemoteStockAndShowsTheOverviewPage()
+        public void NetworkListsRemoteStockAndShowsTheOverviewPage()
         {
             var output = new Server().Set("Display", "BoardPageSeconds", 2).Play(Server.Warehouse + "sign BOARD -10 2 0.5 [WH:MAIN:BOARD]\n"
                 + "chest IN2 300 0 0\nsign INSIGN2 300 1 0.5 [WH:FAR:IN]\nchest WOOD2 304 0 0\nsign WOOD2LABEL 304 0.5 0.6 Wood\n"

@@ -5,7 +5,7 @@ namespace BririVel.Tests
     public sealed class InputTests
     {
         [Fact]
-        public void J2_InMarkerCreatesWarehouseAndHelpSign_AndLocksDuplicatesCloseOnesAndLoneOnes()
+        public void InMarkerCreatesWarehouseAndHelpSign_AndLocksDuplicatesCloseOnesAndLoneOnes()
         {
             var output = new Server().Play("chest IN 0 0 0\nsign INSIGN 0 1 0.5 [WH:MAIN:IN]\\nR=40\\nLANG=German\n"
                 + "chest IN2 300 0 0\nsign INSIGN2 300 1 0.5 [WH:MAIN:IN]\nchest IN3 100 0 0\nsign INSIGN3 100 1 0.5 [WH:NEAR:IN]\n"
@@ -22,7 +22,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J11_RenameMovesLinkedSignsAndState_AndRefusesAnExistingName()
+        public void RenameMovesLinkedSignsAndState_AndRefusesAnExistingName()
         {
             var output = new Server().Play(Server.Warehouse + "sign INFO -8 1 0.5 [WH:MAIN:INFO]\nchest IN2 400 0 0\nsign INSIGN2 400 1 0.5 [WH:OTHER:IN]\n"
                 + "put WOOD Wood 40\nrun 7\ntext INSIGN [WH:HOME:IN]\nrun 3\ntext REQ Wood 5\nrun 3\nshow\ntext INSIGN [WH:OTHER:IN]\nrun 3\nshow\n");
@@ -39,7 +39,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J16_StaleLinksJoinTheNearestWarehouseWithin50Metres()
+        public void StaleLinksJoinTheNearestWarehouseWithin50Metres()
         {
             var output = new Server().Play("chest IN 0 0 0\nsign INSIGN 0 1 0.5 [WH:MAIN:IN]\nchest WOOD 4 0 0\nsign WOODLABEL 4 0.5 0.6 Wood\n"
                 + "chest OUT -4 0 0\nsign OUTSIGN -4 1 0.5 [WH:OLD:OUT]\nsign REQ -6 1 0.5 [WH:OLD:REQ]\nsign INFO -8 1 0.5 [WH:OLD:INFO]\n"

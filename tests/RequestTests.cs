@@ -5,7 +5,7 @@ namespace BririVel.Tests
     public sealed class RequestTests
     {
         [Fact]
-        public void J6_WithdrawalMovesItemsToOut_AndTheSignReturnsToItsPrompt()
+        public void WithdrawalMovesItemsToOut_AndTheSignReturnsToItsPrompt()
         {
             var output = new Server().Set("Requests", "ResultDisplaySeconds", 2).Play(Server.Warehouse
                 + "put WOOD Wood 100\nput STONE Stone 50\nrun 3\ntext REQ Wood 20\nrun 2\nshow\nrun 3\nshow\n");
@@ -18,7 +18,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J6_RequestParsing_SeveralItemsPartialErrorsTyposAndFullOutput()
+        public void RequestParsing_SeveralItemsPartialErrorsTyposAndFullOutput()
         {
             var output = new Server().Play(Server.Warehouse + "put WOOD Wood 100\nput STONE Stone 50\nrun 3\n"
                 + "text REQ Wood 5, Stone x3\nrun 2\nshow\ntext REQ Wood\nrun 2\nshow\ntext REQ Wood 20000\nrun 2\nshow\ntext REQ ,\nrun 2\nshow\n"
@@ -40,7 +40,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J7_TargetStockShowsTheShoppingListOrFulfilled()
+        public void TargetStockShowsTheShoppingListOrFulfilled()
         {
             var output = new Server().Play(Server.Warehouse + "chest WOOD2 4 0 4\nsign WOOD2LABEL 4 0.5 4.6 Wood\nchest WOOD3 4 0 8\nsign WOOD3LABEL 4 0.5 8.6 Wood\n"
                 + "put WOOD Wood 500\nput WOOD2 Wood 500\nput WOOD3 Wood 200\nput STONE Stone 50\nrun 2\n"
@@ -53,7 +53,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J8_InfoSignCountsFreeReservedAndOccupiedChests()
+        public void InfoSignCountsFreeReservedAndOccupiedChests()
         {
             var output = new Server().Play(Server.Warehouse + "sign INFO -8 1 0.5 [WH:MAIN:INFO]\nchest RESIN 12 0 0\nsign RESINLABEL 12 0.5 0.6 Resin\n"
                 + "chest FREE 16 0 0\nsign FREELABEL 16 0.5 0.6 -\nput WOOD Wood 10\nrun 5\nshow\n");

@@ -6,7 +6,7 @@ namespace BririVel.Tests
     public sealed class StartTests
     {
         [Fact]
-        public void J1_StartWritesSettingsLogsAndItemNames_AndUsesAnEditedValue()
+        public void StartWritesSettingsLogsAndItemNames_AndUsesAnEditedValue()
         {
             var server = new Server().Set("Warehouse", "MarkerDistance", 7.5);
             var output = server.Play("chest IN 0 0 0\nsign INSIGN 0 1 5 [WH:MAIN:IN]\nrun 1\nshow\n");
@@ -25,7 +25,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J1_DisabledStopsAllWarehouseWork()
+        public void DisabledStopsAllWarehouseWork()
         {
             var output = new Server().Set("Warehouse", "Enabled", false).Play(Server.Warehouse + "put IN Wood 20\nrun 2\nshow\n");
 
@@ -35,7 +35,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J14_RestartReadsTheStockCacheBack_AndRewritesThePerformanceLog()
+        public void RestartReadsTheStockCacheBack_AndRewritesThePerformanceLog()
         {
             var server = new Server();
             server.Play(Server.Warehouse + "put WOOD Wood 10\nrun 36\n");
@@ -50,7 +50,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J15_LanguagesFromSettingSignAndJsonFile_FallBackToEnglish()
+        public void LanguagesFromSettingSignAndJsonFile_FallBackToEnglish()
         {
             var server = new Server().Set("Localization", "Language", "German");
             Directory.CreateDirectory(server.PluginFolder);

@@ -5,7 +5,7 @@ namespace BririVel.Tests
     public sealed class StorageTests
     {
         [Fact]
-        public void J3_StoringFillsSignedChestsInTheRadius_AndLeavesOthersAlone()
+        public void StoringFillsSignedChestsInTheRadius_AndLeavesOthersAlone()
         {
             var output = new Server().Play("chest IN 0 0 0\nsign INSIGN 0 1 0.5 [WH:MAIN:IN]\\nR=40\nchest WOOD 4 0 0\nsign WOODLABEL 4 0.5 0.6 Wood\n"
                 + "chest STONE 8 0 0\nsign STONELABEL 8 0.5 0.6 Stone\nchest BLANK 12 0 0\nsign BLANKLABEL 12 0.5 0.6 -\n"
@@ -21,7 +21,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J3_MaxMovesPerCycleAndStackSizesHold()
+        public void MaxMovesPerCycleAndStackSizesHold()
         {
             var output = new Server().Set("Safety", "MaxMovesPerCycle", 1).Play(Server.Warehouse + "run 2\nput IN Wood 120\nrun 10\nshow\n");
 
@@ -31,7 +31,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J4_BlankSignsAndLooseOneTypeChestsGetLabels_InTheWarehouseLanguage()
+        public void BlankSignsAndLooseOneTypeChestsGetLabels_InTheWarehouseLanguage()
         {
             var output = new Server().Set("Labels", "AutoLabelDelay", 5).Play("chest IN 0 0 0\nsign INSIGN 0 1 0.5 [WH:MAIN:IN]\\nLANG=German\n"
                 + "chest BLANK 4 0 0\nsign BLANKLABEL 4 0.5 0.6 -\nchest LOOSE 8 0 0\nput LOOSE Stone 40\nchest MIXED 12 0 0\nput MIXED Stone 10\nput MIXED Wood 10\n"
@@ -46,7 +46,7 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void J5_JanitorRefilesWrongItems_AndRemovesForbiddenOnes()
+        public void JanitorRefilesWrongItems_AndRemovesForbiddenOnes()
         {
             var output = new Server().Play(Server.Warehouse + "run 1\nput WOOD Wood 100\nput WOOD Stone 20\nput STONE DebugToken 3\nput STONE Stone 50\nrun 3\nshow\n");
 
