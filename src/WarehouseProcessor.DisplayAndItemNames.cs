@@ -215,7 +215,7 @@ namespace BririVel
                 display.ClaimOwnership();
             }
 
-            display.Vars.SetText(text, "D:\\Projects\\Codex\\BririVel\\src\\WarehousePlugin.cs", 3261);
+            display.Vars.SetText(text);
             display.ZDO.Set(BoardRenderedTextKey, PlainText(text).Trim());
         }
 
@@ -281,7 +281,7 @@ namespace BririVel
                 {
                     sign.ClaimOwnership();
                 }
-                sign.Vars.SetText(text, "D:\\Projects\\Codex\\BririVel\\src\\WarehousePlugin.cs", 3302);
+                sign.Vars.SetText(text);
                 Logger.LogInfo("Warehouse '" + id + "': capacity sign updated: " + free + " free, "
                     + reserved + " reserved empty, " + occupied + "/" + stores.Count + " occupied.");
             }
