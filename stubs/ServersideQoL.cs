@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using ServersideQoL.Processors;
@@ -375,7 +374,7 @@ namespace ServersideQoL
 
         public string GetText(string defaultValue = "") => _zdo.GetString(ZDOVars.s_text, defaultValue);
 
-        public void SetText(string text, [CallerFilePath] string callerFile = "", [CallerLineNumber] int callerLine = 0) => _zdo.Set(ZDOVars.s_text, text);
+        public void SetText(string text) => _zdo.Set(ZDOVars.s_text, text);
 
         public bool GetInUse(bool defaultValue = false) => _zdo.GetInt(ZDOVars.s_inUse, defaultValue ? 1 : 0) != 0;
 
