@@ -81,7 +81,7 @@ namespace BririVel
 
                 if (!awakeNow)
                 {
-                    _requestSearchNotices.Remove(id);
+                    if (!IsPanelAwake(peers, boardSigns, wakeDistance)) _requestSearchNotices.Remove(id);
                     WriteBoardCell(panelByCell, 0, "<color=#80ffff>" + WarehouseLocalization.Text(language, "board.warehouse") + "\n" + id.ToUpperInvariant());
                     WriteBoardCell(panelByCell, 1, "<color=#8090a0>" + WarehouseLocalization.Text(language, "board.display_sleeping"));
                     WriteBoardCell(panelByCell, 2, "<color=white>" + WarehouseLocalization.Format(language, "board.wake", wakeDistance.ToString("0.#", CultureInfo.InvariantCulture)));

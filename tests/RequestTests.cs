@@ -20,8 +20,8 @@ namespace BririVel.Tests
         [Fact]
         public void RequestParsing_SeveralItemsPartialErrorsTyposAndFullOutput()
         {
-            var output = new Server().Play(Server.Warehouse + "put WOOD Wood 100\nput STONE Stone 50\nrun 3\n"
-                + "text REQ Wood 5, Stone x3\nrun 2\nshow\ntext REQ Wood\nrun 2\nshow\ntext REQ Wood 20000\nrun 2\nshow\ntext REQ ,\nrun 2\nshow\n"
+            var output = new Server().Play(Server.Warehouse + "sign FARBOARD 30 2 0.5 [WH:MAIN:BOARD]\nsign BOARD -10 2 0.5 [WH:MAIN:BOARD]\nplayer -10 2 2\n"
+                + "put WOOD Wood 100\nput STONE Stone 50\nrun 3\ntext REQ Wood 5, Stone x3\nrun 2\nshow\ntext REQ Wood\nrun 2\nshow\ntext REQ Wood 20000\nrun 2\nshow\ntext REQ ,\nrun 2\nshow\n"
                 + "text REQ Wod 5\nrun 2\nshow\ntext REQ Wood 500\nrun 2\nshow\nput OUT Stone 47\nput OUT CopperOre 210\ntext REQ Stone 1\nrun 2\nshow\n");
 
             string Step(string command)
@@ -35,6 +35,8 @@ namespace BririVel.Tests
             Assert.Equal(example, Step("Wood 20000"));
             Assert.Equal(example, Step(","));
             Assert.Equal("<color=white>NOT FOUND: Wod\\nSEE BOARD: Wod\\n1 matches", Step("Wod 5"));
+            var suggestions = output.Substring(0, output.IndexOf("> text REQ Wood 500"));
+            Assert.Equal("<color=#ffb347>SUGGESTIONS\\nWOD", Server.Sign(suggestions, "(-11.12, 3.5, 0.5)"));
             Assert.Equal("<color=white>PARTIAL: Wood 95/500", Step("Wood 500"));
             Assert.Equal("<color=white>OUTPUT FULL: Stone", Server.Sign(output, "REQ"));
         }
